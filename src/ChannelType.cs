@@ -1,0 +1,8 @@
+namespace Dratavo.SocketInterface
+{
+	public enum ChannelType
+	{
+		Tcp,
+		Udp
+	}
+}
