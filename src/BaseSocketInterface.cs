@@ -75,6 +75,7 @@ namespace Dratavo.SocketInterface
 				// Incoming UDP processing is created only when its event args are passed,
 				// independent of the outgoing UDP channel.
 				this.IncomingDataChannelProcessor = new IncomingUdpChannelProcessor(this, udpPool, dataIncomingEventArgs, udpSocket);
+				this.IncomingDataChannelProcessor.Start();
 			}
 
 			this.IsConnected = true;

@@ -1,6 +1,7 @@
 using System;
 using System.Buffers.Binary;
 using System.Linq;
+using System.Net;
 using Dratavo.SocketInterface;
 using Xunit;
 
@@ -65,6 +66,25 @@ namespace Dratavo.SocketInterface.Tests
 
 				Assert.True(pair.Server.Disconnects.TryTake(out var e, 5000));
 				Assert.Equal(SocketDisconnectReason.ProcessingError, e.Reason);
+			}
+		}
+
+		[Fact]
+		public void PacketsTravelOverUdpAfterTheHandshakeAndAreAnsweredToTheSender() {
+			using (var pair = new Pair(udp: true, requireHandshake: true)) {
+				pair.Client.UpdateRemoteEndpoint((IPEndPoint)pair.ServerUdp.LocalEndPoint);
+				pair.Client.SendPacket(Message.FromOutgoing(5, 1, new byte[] { 0 }));
+				pair.Client.IsHandshaken = true;
+				pair.Client.SendPacket(Message.FromOutgoing(6, 1, new byte[] { 4, 2 }));
+				pair.Client.SendPacket(new TestContract());
+
+				Assert.Equal((6, 1), Head(pair.Server.Next(), new byte[] { 4, 2 }));
+				Assert.Equal((9, 1), Head(pair.Server.Next(), new byte[] { 1, 2, 3 }));
+				pair.Server.SendPacket(Message.FromOutgoing(7, 2, new byte[] { 8 }));
+				Assert.Equal((7, 2), Head(pair.Client.Next(), new byte[] { 8 }));
+			}
+			using (var pair = new Pair()) {
+				Assert.Throws<Exception>(() => pair.Client.SendPacket(Message.FromOutgoing(5, 1, new byte[1])));
 			}
 		}
 
