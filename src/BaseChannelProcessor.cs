@@ -141,53 +141,56 @@ namespace Dratavo.SocketInterface
 		public void StartSend(SocketAsyncEventArgs e) {
 			try {
 				var sendToReceiveMessage = false;
-				lock (this._syncRoot) {
-					if (this._isSending || !this._isAlive) {
-						return;
-					}
-					this._isSending = true;
-					this.Trace("StartSend");
-					ConcurrentQueue<Message> messageQueue = this._messageQueue;
-					if (messageQueue == null) {
-						return;
-					}
+				do {
+					lock (this._syncRoot) {
+						if (this._isSending || !this._isAlive) {
+							return;
+						}
+						this._isSending = true;
+						this.Trace("StartSend");
+						ConcurrentQueue<Message> messageQueue = this._messageQueue;
+						if (messageQueue == null) {
+							return;
+						}
 
-					Message currentMessage = this._currentMessage;
-					// For a partially sent message, BytesTransferred from the last send is the
-					// resume point; a freshly dequeued message starts at 0.
-					int offset = e.BytesTransferred;
-					if (currentMessage == null) {
-						if (messageQueue.TryDequeue(out currentMessage)) {
-							offset = 0;
-							this._currentMessage = currentMessage;
+						Message currentMessage = this._currentMessage;
+						// For a partially sent message, BytesTransferred from the last send is the
+						// resume point; a freshly dequeued message starts at 0.
+						int offset = e.BytesTransferred;
+						if (currentMessage == null) {
+							if (messageQueue.TryDequeue(out currentMessage)) {
+								offset = 0;
+								this._currentMessage = currentMessage;
+							}
+						}
+						if (currentMessage == null) {
+							this.Trace("No current message exists. Exiting events...");
+							// Cleared under the lock so the next SendMessage can start a new send.
+							this._isSending = false;
+							return;
+						}
+						currentMessage.WriteOutgoingData(this.bufferOffset, e, offset);
+						try {
+							// socket.SendAsync returns true if the I/O operation is pending. The 
+							// SocketAsyncEventArgs object raises the SocketAsyncEventArgs.Completed event on 
+							// completion.
+							// socket.SendAsync returns false if the I/O operation completed synchronously. 
+							// The SocketAsyncEventArgs.Completed event on the e parameter will not be raised 
+							// and the e object passed as a parameter may be examined immediately after the method call 
+							// returns to retrieve the result of the operation.
+							sendToReceiveMessage = this._type != ChannelType.Tcp ? !this._socket.SendToAsync(e) : !this._socket.SendAsync(e);
+						}
+						catch (ObjectDisposedException) {
+							return;
 						}
 					}
-					if (currentMessage == null) {
-						this.Trace("No current message exists. Exiting events...");
-						// Cleared under the lock so the next SendMessage can start a new send.
-						this._isSending = false;
-						return;
+					// A synchronous completion raises no Completed event, so it is processed here
+					// outside the lock, and the loop starts the next send so that the stack does not
+					// grow with each one.
+					if (sendToReceiveMessage) {
+						this.ProcessSend(e, false);
 					}
-					currentMessage.WriteOutgoingData(this.bufferOffset, e, offset);
-					try {
-						// socket.SendAsync returns true if the I/O operation is pending. The 
-						// SocketAsyncEventArgs object raises the SocketAsyncEventArgs.Completed event on 
-						// completion.
-						// socket.SendAsync returns false if the I/O operation completed synchronously. 
-						// The SocketAsyncEventArgs.Completed event on the e parameter will not be raised 
-						// and the e object passed as a parameter may be examined immediately after the method call 
-						// returns to retrieve the result of the operation.
-						sendToReceiveMessage = this._type != ChannelType.Tcp ? !this._socket.SendToAsync(e) : !this._socket.SendAsync(e);
-					}
-					catch (ObjectDisposedException) {
-						return;
-					}
-				}
-				// A synchronous completion raises no Completed event, so it is processed here
-				// outside the lock.
-				if (sendToReceiveMessage) {
-					this.ProcessSend(e);
-				}
+				} while (sendToReceiveMessage);
 			}
 			catch (Exception exc) {
 				_logCategory.Error(exc, "Failed to start sending on channel processor. Disconnecting client.");
@@ -205,7 +208,9 @@ namespace Dratavo.SocketInterface
 			socketInterface?.RaiseDisconnect(socketError);
 		}
 
-		public void ProcessSend(SocketAsyncEventArgs e) {
+		/// <param name="startNext">False when StartSend processes a synchronous completion and
+		/// starts the next send itself.</param>
+		public void ProcessSend(SocketAsyncEventArgs e, bool startNext = true) {
 			this.Trace("ProcessSend");
 			lock (this._syncRoot) {
 				if (!this._isAlive || this._socketInterface == null) {
@@ -235,7 +240,9 @@ namespace Dratavo.SocketInterface
 					// _isSending must be cleared first or StartSend would return at once and stall
 					// the queue.
 					this._isSending = false;
-					this.StartSend(e);
+			}
+			if (startNext) {
+				this.StartSend(e);
 			}
 		}
 

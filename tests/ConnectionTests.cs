@@ -82,6 +82,13 @@ namespace Dratavo.SocketInterface.Tests
 				Assert.Equal((9, 1), Head(pair.Server.Next(), new byte[] { 1, 2, 3 }));
 				pair.Server.SendPacket(Message.FromOutgoing(7, 2, new byte[] { 8 }));
 				Assert.Equal((7, 2), Head(pair.Client.Next(), new byte[] { 8 }));
+
+				// All 50000 pieces of this packet complete synchronously, one after another.
+				using (var sink = Pair.Udp()) {
+					pair.Client.UpdateRemoteEndpoint((IPEndPoint)sink.LocalEndPoint);
+					pair.Client.SendPacket(Message.FromOutgoing(8, 1, new byte[75000000]));
+				}
+				Assert.Empty(pair.Client.Disconnects);
 			}
 			using (var pair = new Pair()) {
 				Assert.Throws<Exception>(() => pair.Client.SendPacket(Message.FromOutgoing(5, 1, new byte[1])));

@@ -57,7 +57,7 @@ namespace Dratavo.SocketInterface.Tests
 			}
 		}
 
-		static Socket Udp() {
+		public static Socket Udp() {
 			var socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
 			socket.Bind(new IPEndPoint(IPAddress.Loopback, 0));
 			return socket;
