@@ -27,6 +27,11 @@ namespace Dratavo.SocketInterface
 
 		protected volatile bool _isSending;
 		protected volatile bool _isAlive;
+		/// <summary>
+		/// Set under _syncRoot while a send or receive is pending on _eventArgs; Dispose then
+		/// leaves the args to SocketEventArgsPool, which takes them back when it completes.
+		/// </summary>
+		bool _isPending;
 
 		readonly ChannelType _type;
 		readonly int bufferOffset;
@@ -84,12 +89,16 @@ namespace Dratavo.SocketInterface
 				if (!_isAlive) {
 					return;
 				}
-				this._isAlive = false;
+				bool isPending;
+				lock (this._syncRoot) {
+					this._isAlive = false;
+					isPending = this._isPending;
+				}
 				if (this._currentMessage != null) {
 					this._currentMessage.Dispose();
 					this._currentMessage = null;
 				}
-				if (this._eventArgs != null) {
+				if (this._eventArgs != null && !isPending) {
 					this._eventArgs.RemoteEndPoint = null;
 					this._eventArgs.UserToken = null;
 					if (this._socketEventArgsPool != null) {
@@ -179,6 +188,7 @@ namespace Dratavo.SocketInterface
 							// and the e object passed as a parameter may be examined immediately after the method call 
 							// returns to retrieve the result of the operation.
 							sendToReceiveMessage = this._type != ChannelType.Tcp ? !this._socket.SendToAsync(e) : !this._socket.SendAsync(e);
+							this._isPending = !sendToReceiveMessage;
 						}
 						catch (ObjectDisposedException) {
 							return;
@@ -263,6 +273,7 @@ namespace Dratavo.SocketInterface
 					e.SetBuffer(this.bufferOffset, 1500);
 					try {
 						shouldProcessReceiveMessage = this._type != ChannelType.Tcp ? this._socket.ReceiveFromAsync(e) : this._socket.ReceiveAsync(e);
+						this._isPending = shouldProcessReceiveMessage;
 					}
 					catch (ObjectDisposedException) {
 						return;
@@ -341,6 +352,16 @@ namespace Dratavo.SocketInterface
 						currentMessage = this._currentMessage = null;
 					}
 				}
+			}
+		}
+
+		/// <summary>
+		/// Ends the pending send or receive; false when the processor was disposed meanwhile.
+		/// </summary>
+		internal bool EndPendingOperation() {
+			lock (this._syncRoot) {
+				this._isPending = false;
+				return this._isAlive;
 			}
 		}
 

@@ -147,6 +147,9 @@ namespace Dratavo.SocketInterface
 			if (this.DataChannelProcessor != null) {
 				this.DataChannelProcessor.Dispose();
 			}
+			if (this.IncomingDataChannelProcessor != null) {
+				this.IncomingDataChannelProcessor.Dispose();
+			}
 
 			if (this.Socket != null) {
 				// Shutdown and Close errors are swallowed so the socket is still disposed and

@@ -5,7 +5,7 @@ namespace Dratavo.SocketInterface
 	public interface ISocketEventArgsPool
 	{
 		/// <summary>
-		/// Takes back the args of a disposed processor; a receive may still be pending on them.
+		/// Takes back the args of a disposed processor.
 		/// </summary>
 		void Return(SocketAsyncEventArgs e);
 	}

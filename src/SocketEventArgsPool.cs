@@ -24,21 +24,24 @@ namespace Dratavo.SocketInterface
 			}
 			e = new SocketAsyncEventArgs();
 			this._bufferManager.SetBuffer(e);
-			e.Completed += OnCompleted;
+			e.Completed += this.OnCompleted;
 			return e;
 		}
 
-		/// <summary>
-		/// Leaves e's buffer alone: a receive may still be pending on it.
-		/// </summary>
 		public void Return(SocketAsyncEventArgs e) {
 			this._pool.Push(e);
 		}
 
-		static void OnCompleted(object sender, SocketAsyncEventArgs e) {
-			// Args whose processor was disposed have no UserToken and are ignored.
+		void OnCompleted(object sender, SocketAsyncEventArgs e) {
 			BaseChannelProcessor processor = e.UserToken as BaseChannelProcessor;
 			if (processor == null) {
+				return;
+			}
+			if (!processor.EndPendingOperation()) {
+				// Its processor was disposed while this operation was pending and left the args here.
+				e.RemoteEndPoint = null;
+				e.UserToken = null;
+				this.Return(e);
 				return;
 			}
 			switch (e.LastOperation) {

@@ -71,7 +71,8 @@ namespace Dratavo.SocketInterface.Tests
 
 		[Fact]
 		public void PacketsTravelOverUdpAfterTheHandshakeAndAreAnsweredToTheSender() {
-			using (var pair = new Pair(udp: true, requireHandshake: true)) {
+			var pool = new SocketEventArgsPool(new BufferManager(1500 * 16, 1500));
+			using (var pair = new Pair(udp: true, requireHandshake: true, pool: pool)) {
 				pair.Client.UpdateRemoteEndpoint((IPEndPoint)pair.ServerUdp.LocalEndPoint);
 				pair.Client.SendPacket(Message.FromOutgoing(5, 1, new byte[] { 0 }));
 				pair.Client.IsHandshaken = true;
@@ -89,6 +90,17 @@ namespace Dratavo.SocketInterface.Tests
 					pair.Client.SendPacket(Message.FromOutgoing(8, 1, new byte[75000000]));
 				}
 				Assert.Empty(pair.Client.Disconnects);
+
+				// The disposed server's UDP receive stays pending, so its args must not serve a new pair.
+				pair.Server.Dispose();
+				using (var next = new Pair(pool: pool)) {
+					next.Client.SendMessage(Message.FromOutgoing(1, 1, new byte[] { 5 }));
+					Assert.Equal((1, 1), Head(next.Server.Next(), new byte[] { 5 }));
+				}
+				var datagram = new byte[MessageHeader.Size + 1];
+				BinaryPrimitives.WriteInt32LittleEndian(datagram.AsSpan(8), 1);
+				pair.ClientUdp.SendTo(datagram, pair.ServerUdp.LocalEndPoint);
+				Assert.False(pair.Server.Received.TryTake(out _, 500), "a disposed connection raised a packet");
 			}
 			using (var pair = new Pair()) {
 				Assert.Throws<Exception>(() => pair.Client.SendPacket(Message.FromOutgoing(5, 1, new byte[1])));

@@ -40,8 +40,8 @@ namespace Dratavo.SocketInterface.Tests
 		public readonly Socket ClientUdp;
 		public readonly Socket ServerUdp;
 
-		public Pair(bool udp = false, bool requireHandshake = false) {
-			var pool = new SocketEventArgsPool(new BufferManager(1500 * 8, 1500));
+		public Pair(bool udp = false, bool requireHandshake = false, SocketEventArgsPool pool = null) {
+			pool = pool ?? new SocketEventArgsPool(new BufferManager(1500 * 8, 1500));
 			using (var listener = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp)) {
 				listener.Bind(new IPEndPoint(IPAddress.Loopback, 0));
 				listener.Listen(1);
