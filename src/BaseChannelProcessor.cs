@@ -36,11 +36,7 @@ namespace Dratavo.SocketInterface
 		readonly ChannelType _type;
 		readonly int bufferOffset;
 
-		/// <summary>
-		/// Shared by all processors and overwritten by each constructor, so the last created
-		/// channel type sets the limit for every channel.
-		/// </summary>
-		static int MaxMessageTypeLogs = 2; //TCP:20, UDP:40
+		int MaxMessageTypeLogs = 2; //TCP:20, UDP:40
 		static int MessageID = 0;
 		public SocketAsyncEventArgs EventArgs {
 			get { return this._eventArgs; }
@@ -140,6 +136,7 @@ namespace Dratavo.SocketInterface
 					openTypes = new int[0];
 				}
 				_logCategory.Warn("Channel has reached the maximum queue size!", new { MessageQueueType = this._type, OpenCount = messageQueue.Count, OpenTypes = openTypes });
+				message.Dispose();
 				return;
 			}
 

@@ -266,9 +266,7 @@ namespace Dratavo.SocketInterface
 				return;
 			}
 
-			// The UDP target is replaced only when the port changes; a new address on the same
-			// port is ignored.
-			if (this._boundPort != endPoint.Port) {
+			if (this._boundPort != endPoint.Port || !endPoint.Equals(this.DataChannelProcessor.EventArgs.RemoteEndPoint)) {
 				this.DataChannelProcessor.EventArgs.RemoteEndPoint = endPoint;
 				this._boundPort = endPoint.Port;
 			}
