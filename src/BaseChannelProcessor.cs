@@ -36,8 +36,8 @@ namespace Dratavo.SocketInterface
 		readonly ChannelType _type;
 		readonly int bufferOffset;
 
-		int MaxMessageTypeLogs = 2; //TCP:20, UDP:40
-		static int MessageID = 0;
+		int _maxQueueSize = 2; //TCP:20, UDP:40
+		static int LastID = 0;
 		public SocketAsyncEventArgs EventArgs {
 			get { return this._eventArgs; }
 		}
@@ -48,13 +48,13 @@ namespace Dratavo.SocketInterface
 
 			// A positive ClientID overrides the sequence number, so IDs can repeat across
 			// processors of one client.
-			this.ID = Interlocked.Increment(ref MessageID);
+			this.ID = Interlocked.Increment(ref LastID);
 			if (socketInterface.ClientID > 0) {
 				this.ID = socketInterface.ClientID;
 			}
 
 			this._type = type;
-			MaxMessageTypeLogs = (type == ChannelType.Tcp) ? 20 : 40;
+			_maxQueueSize = (type == ChannelType.Tcp) ? 20 : 40;
 
 			this._messageQueue = new ConcurrentQueue<Message>();
 
@@ -126,7 +126,7 @@ namespace Dratavo.SocketInterface
 
 			// When the queue already holds more than the limit, the new message is logged and
 			// dropped, not queued.
-			if (MaxMessageTypeLogs > 0 && messageQueue.Count > MaxMessageTypeLogs) {
+			if (_maxQueueSize > 0 && messageQueue.Count > _maxQueueSize) {
 				int[] openTypes;
 				try {
 					Message[] messageQueueArray = messageQueue.ToArray();
@@ -146,7 +146,7 @@ namespace Dratavo.SocketInterface
 
 		public void StartSend(SocketAsyncEventArgs e) {
 			try {
-				var sendToReceiveMessage = false;
+				var completedSynchronously = false;
 				do {
 					lock (this._syncRoot) {
 						if (this._isSending || !this._isAlive) {
@@ -184,8 +184,8 @@ namespace Dratavo.SocketInterface
 							// The SocketAsyncEventArgs.Completed event on the e parameter will not be raised 
 							// and the e object passed as a parameter may be examined immediately after the method call 
 							// returns to retrieve the result of the operation.
-							sendToReceiveMessage = this._type != ChannelType.Tcp ? !this._socket.SendToAsync(e) : !this._socket.SendAsync(e);
-							this._isPending = !sendToReceiveMessage;
+							completedSynchronously = this._type != ChannelType.Tcp ? !this._socket.SendToAsync(e) : !this._socket.SendAsync(e);
+							this._isPending = !completedSynchronously;
 						}
 						catch (ObjectDisposedException) {
 							return;
@@ -194,10 +194,10 @@ namespace Dratavo.SocketInterface
 					// A synchronous completion raises no Completed event, so it is processed here
 					// outside the lock, and the loop starts the next send so that the stack does not
 					// grow with each one.
-					if (sendToReceiveMessage) {
+					if (completedSynchronously) {
 						this.ProcessSend(e, false);
 					}
-				} while (sendToReceiveMessage);
+				} while (completedSynchronously);
 			}
 			catch (Exception exc) {
 				_logCategory.Error(exc, "Failed to start sending on channel processor. Disconnecting client.");
@@ -260,7 +260,7 @@ namespace Dratavo.SocketInterface
 		public void StartReceive(SocketAsyncEventArgs e) {
 			try {
 				this.Trace("StartReceive");
-				var shouldProcessReceiveMessage = false;
+				var willRaiseEvent = false;
 				lock (this._syncRoot) {
 					if (!this._isAlive) {
 						return;
@@ -269,8 +269,8 @@ namespace Dratavo.SocketInterface
 					// slice must be at least that large.
 					e.SetBuffer(this.bufferOffset, 1500);
 					try {
-						shouldProcessReceiveMessage = this._type != ChannelType.Tcp ? this._socket.ReceiveFromAsync(e) : this._socket.ReceiveAsync(e);
-						this._isPending = shouldProcessReceiveMessage;
+						willRaiseEvent = this._type != ChannelType.Tcp ? this._socket.ReceiveFromAsync(e) : this._socket.ReceiveAsync(e);
+						this._isPending = willRaiseEvent;
 					}
 					catch (ObjectDisposedException) {
 						return;
@@ -278,7 +278,7 @@ namespace Dratavo.SocketInterface
 				}
 				// ReceiveAsync returning false means it completed synchronously and Completed will
 				// not fire.
-				if (!shouldProcessReceiveMessage) {
+				if (!willRaiseEvent) {
 					this.ProcessReceive(e);
 				}
 			}
@@ -325,19 +325,19 @@ namespace Dratavo.SocketInterface
 			Buffer.BlockCopy(e.Buffer, e.Offset, localBuffer, 0, e.BytesTransferred);
 
 			this.Trace("ProcessIncomingData");
-			var currentState = 0;
+			var offset = 0;
 			var currentMessage = this._currentMessage;
 			// One receive may hold the tail of a message, several whole messages and the start of
 			// another; each pass consumes header or body bytes until the copy is used up.
-			while (currentState < localBuffer.Length) {
+			while (offset < localBuffer.Length) {
 				if (currentMessage == null) {
 					currentMessage = this._currentMessage = Message.FromIncoming();
 				}
 				if (!currentMessage.Header.IsComplete) {
-					currentState += currentMessage.AddHeaderData(localBuffer, currentState);
+					offset += currentMessage.AddHeaderData(localBuffer, offset);
 				}
 				else {
-					currentState += currentMessage.AddIncomingData(localBuffer, currentState);
+					offset += currentMessage.AddIncomingData(localBuffer, offset);
 					if (currentMessage.IsReceiveComplete) {
 						BaseSocketInterface socketInterface = this._socketInterface;
 						if (socketInterface != null) {
