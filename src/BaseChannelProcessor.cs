@@ -206,13 +206,11 @@ namespace Dratavo.SocketInterface
 		}
 
 		protected void RaiseDisconnect(SocketDisconnectReason reason) {
-			var socketInterface = this._socketInterface;
-			socketInterface?.RaiseDisconnect(reason);
+			this._socketInterface?.RaiseDisconnect(reason);
 		}
 
 		protected void RaiseDisconnect(SocketError socketError) {
-			var socketInterface = this._socketInterface;
-			socketInterface?.RaiseDisconnect(socketError);
+			this._socketInterface?.RaiseDisconnect(socketError);
 		}
 
 		/// <param name="startNext">False when StartSend processes a synchronous completion and

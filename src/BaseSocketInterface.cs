@@ -93,7 +93,6 @@ namespace Dratavo.SocketInterface
 
 		static readonly TimeSpan HEALTH_CHECK_CUTOFF = TimeSpan.FromMinutes(1);
 		public bool IsSocketHealthy() {
-			bool healthy;
 			// Stamped before the checks so NeedsHealthCheck waits a full cutoff again even when
 			// this check fails or throws.
 			this._lastCheck = DateTime.UtcNow;
@@ -111,15 +110,13 @@ namespace Dratavo.SocketInterface
 				return true;
 			}
 			catch {
-				healthy = false;
+				return false;
 			}
-			return healthy;
 		}
 
 		public bool NeedsHealthCheck() {
-			DateTime now = DateTime.UtcNow;
 			// Connections younger than one minute are never checked.
-			if (now.Subtract(this._dateCreated) < TimeSpan.FromMinutes(1)) {
+			if (DateTime.UtcNow.Subtract(this._dateCreated) < TimeSpan.FromMinutes(1)) {
 				return false;
 			}
 
