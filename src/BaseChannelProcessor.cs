@@ -265,7 +265,7 @@ namespace Dratavo.SocketInterface
 					}
 					// Each receive reads at most 1500 bytes into this channel's own slice, so the
 					// slice must be at least that large.
-					e.SetBuffer(this.bufferOffset, 1500);
+					e.SetBuffer(this.bufferOffset, Message.MAX_SEND_BYTES);
 					try {
 						willRaiseEvent = this._type != ChannelType.Tcp ? this._socket.ReceiveFromAsync(e) : this._socket.ReceiveAsync(e);
 						this._isPending = willRaiseEvent;

@@ -12,7 +12,7 @@ namespace Dratavo.SocketInterface
 		/// <summary>
 		/// Most bytes written for one send, the slice size that StartReceive reads into too.
 		/// </summary>
-		const int MAX_SEND_BYTES = 1500;
+		internal const int MAX_SEND_BYTES = 1500;
 
 		int _received;
 		int _sent;
